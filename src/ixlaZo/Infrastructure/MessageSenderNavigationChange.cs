@@ -1,0 +1,9 @@
+namespace ixlaZo.Infrastructure
+{
+  class MessageSenderNavigationChange
+  {
+    public MessageSenderNavigationChange()
+    {
+    }
+  }
+}

@@ -1,0 +1,45 @@
+using System;
+using Xamarin.Essentials;
+using ixlaZo.Connectivity.DBModule;
+using ixlaZo.Connectivity.RFE;
+using ixlaZo.View_Models;
+using ixlaZo.ViewModels;
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace ixlaZo.Views
+{
+    [XamlCompilation(XamlCompilationOptions.Compile)]
+    public partial class SettingsViewPage : ContentPage
+    {
+        public static string id = "|S";
+
+        public SettingsViewPage()
+        {
+            InitializeComponent();
+
+            BindingContext = new SettingsViewModel(Navigation);
+
+        }
+              
+
+        protected override void OnAppearing()
+        {
+            base.OnAppearing();
+
+        }
+
+        private void Handle_Tapped(object sender, EventArgs e)
+        {
+
+        }
+
+        //Disable Back Android hardware button
+        protected override bool OnBackButtonPressed()
+        {
+            return true;
+        }
+
+
+    }
+}
