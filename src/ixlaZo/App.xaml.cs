@@ -1,4 +1,3 @@
-using ixlaZo.Infrastructure.BackgroundJob;
 using ixlaZo.Resources;
 using ixlaZo.Services;
 using ixlaZo.Themes;
@@ -24,12 +23,8 @@ using System.Net.NetworkInformation;
 using System.Windows;
 using Xamarin.Forms.PlatformConfiguration;
 using System.Globalization;
-using ixlaZo.Infrastructure.Resources;
 using Newtonsoft.Json;
-using ixlaZo.Infrastructure.BackgroundWork;
-using ixlaZo.Infrastructure.Alerts;
 using Rg.Plugins.Popup.Services;
-using Shiny.Notifications.Common;
 using System.Web;
 using XF.Material.Forms;
 

@@ -43,7 +43,7 @@ namespace Shiny.BluetoothLE
 
                         scanPauseSub?.Dispose();
                         Log.Information($"{nameof(ScanIntervalImproved)} is scheduling scan to execute for {scanTime.TotalSeconds} seconds.");
-                        scanSub = scanObs.Subscribe();
+                        scanSub = scanObs.Subscribe(ob);
                         scanStopSub = scanStopObs?.Subscribe();
                     }
                 }

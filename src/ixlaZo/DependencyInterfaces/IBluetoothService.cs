@@ -7,5 +7,6 @@ namespace ixlaZo.DependencyInterfaces
         void SetPermission(int attr);
         void OpenSettings();
         bool IsLocationEnabled();
+        bool IsAppInBackground();
     }
 }

@@ -138,7 +138,7 @@ namespace ixlaZo.Services
                             cts.CancelAfter(new TimeSpan(0, 0, 10));  // Wait up to X sec for GetDescriptorsAsync().
 
                             var valueSerNum = await charSerNum.ReadAsync(cts.Token);
-                            SerialNumber = Encoding.ASCII.GetString(valueSerNum.Data);
+                            DeviceSerialNum = Encoding.ASCII.GetString(valueSerNum.Data);
                         }
                     }
                 }
@@ -176,7 +176,7 @@ namespace ixlaZo.Services
                         if (_noninPPGCharacteristic != null)
                         {
                             _noninPPGCharacteristicUnsubscribe?.Dispose();
-                            _noninPPGCharacteristicUnsubscribe = null;
+                            _noninPPGCharacteristicUnsubscribe = (await _noninPPGCharacteristic.SubscribeToNotifications()).Subscribe(ProcessNONINPacket, ex => _cachedException = ex);
                         }
 
                         var guidNoninContOx = "0AAD7EA0-0d60-11e2-8e3c-0002a5d5c51b";
@@ -189,7 +189,7 @@ namespace ixlaZo.Services
                         if (_noninContinuousOximetryCharacteristic != null)
                         {
                             _noninContinuousOximetryCharacteristicUnsubscribe?.Dispose();
-                            _noninContinuousOximetryCharacteristicUnsubscribe = null;
+                            _noninContinuousOximetryCharacteristicUnsubscribe = (await _noninContinuousOximetryCharacteristic.SubscribeToNotifications()).Subscribe(ProcessNONINPacket, ex => _cachedException = ex);
                         }
 
                         var guidNoninDeviceStatus = "EC0A9302-4D24-11E7-B114-B2F933D5FE66";
@@ -202,7 +202,7 @@ namespace ixlaZo.Services
                         if (_noninDeviceStatusCharacteristic != null)
                         {
                             _noninDeviceStatusCharacteristicUnsubscribe?.Dispose();
-                            _noninDeviceStatusCharacteristicUnsubscribe = null;
+                            _noninDeviceStatusCharacteristicUnsubscribe = (await _noninDeviceStatusCharacteristic.SubscribeToNotifications()).Subscribe(ProcessNONINPacket, ex => _cachedException = ex);
                         }
                     }
                 }

@@ -332,7 +332,7 @@ public class DeviceSelectionViewModel : BaseViewModel
                 }
                 else
                 {
-                    if (recorder != null && recorder.IsNonin3150())
+                    if (recorder != null && RecordingDeviceFactory.IsNonin3150(recorder))
                     {
                         await _dialogs.Alert(AppResources.NeedToPairNoninFirst);
                     }

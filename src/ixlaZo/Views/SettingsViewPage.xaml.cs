@@ -1,8 +1,5 @@
 using System;
 using Xamarin.Essentials;
-using ixlaZo.Connectivity.DBModule;
-using ixlaZo.Connectivity.RFE;
-using ixlaZo.View_Models;
 using ixlaZo.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

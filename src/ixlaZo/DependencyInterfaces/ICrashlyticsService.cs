@@ -1,0 +1,9 @@
+using System;
+
+namespace ixlaZo.DependencyInterfaces
+{
+    public interface ICrashlyticsService
+    {
+        void RecordException(Exception exception);
+    }
+}
