@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Text;
 
 using Xunit;
@@ -90,7 +91,7 @@ namespace ixlaZo.Tests
             Assert.True(file.FinalizeRecording());
             file.Close();
 
-            var records = ReadRecords(path);
+            var records = ReadRecords(path).SelectMany(r => r);
             Assert.Equal(new object[]
             {
                 "D", 2, "SpO2", 1797593929.25, 1, 1, 8, (byte)17, (byte)11, (byte)12, (byte)23, 50, 0xffffff9fu, 0u, 100f, -1f,
@@ -100,16 +101,16 @@ namespace ixlaZo.Tests
         }
 
         /// <summary>Reads the records after the header as S18RecordingFile lays them out; fails on leftovers.</summary>
-        internal static List<object> ReadRecords(string path)
+        internal static List<object[]> ReadRecords(string path)
         {
-            var fields = new List<object>();
+            var records = new List<object[]>();
             using var reader = new BinaryReader(File.OpenRead(path));
             reader.BaseStream.Position = HeaderLength;
             string Bytes() => Encoding.Latin1.GetString(reader.ReadBytes(reader.ReadInt32()));
             while (reader.BaseStream.Position < reader.BaseStream.Length)
             {
                 var tag = (char)reader.ReadByte();
-                fields.Add(tag.ToString());
+                var fields = new List<object> { tag.ToString() };
                 switch (tag)
                 {
                     case 'D':
@@ -128,8 +129,9 @@ namespace ixlaZo.Tests
                     default:
                         throw new InvalidDataException($"Unknown record tag {tag} at {reader.BaseStream.Position - 1}");
                 }
+                records.Add(fields.ToArray());
             }
-            return fields;
+            return records;
         }
     }
 }

@@ -119,6 +119,9 @@ namespace ixlaZo.Tests
             {
                 var item = PropMapper<S18RecordingFile, Item>.From(file);
                 item.FullPath = path;
+                item.UploadPending = true;
+                item.ParseIDList();
+                item.IsFileLenValid = new FileInfo(path).Length >= DaltaRixDataType.GetFileLenMinGood(item.daltaRixSleepDataType);
                 File.WriteAllText(Path.ChangeExtension(path, ".json"), JsonConvert.SerializeObject(item));
             }
             return path;
