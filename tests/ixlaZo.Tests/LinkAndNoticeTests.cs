@@ -22,11 +22,7 @@ namespace ixlaZo.Tests
             Assert.Equal(2, form.SelectedCountryIndex);
             Assert.Equal("P-3003", form.PatientID);
 
-            test.Phone.Run(async () =>
-            {
-                await test.Settings.SetRegionCode("US");
-                await test.Settings.SetPatientID("P-1001");
-            });
+            test.StorePatient();
             test.Phone.Execute("link https://vendor.example/login?patientId=P-1001&region=US");
             test.Answer(AppResources.AlreadyLogingWithUser + "P-1001", AppResources.OK);
             test.Phone.Execute("link https://vendor.example/login?patientId=P-3003&region=AE");

@@ -20,11 +20,7 @@ namespace ixlaZo.Tests
         public void PatientPairsARecorder(string name, string serial, string uuid)
         {
             using var test = TestPhone.Start();
-            test.Phone.Run(async () =>
-            {
-                await test.Settings.SetRegionCode("US");
-                await test.Settings.SetPatientID("P-1001");
-            });
+            test.StorePatient();
             test.Restart();
             var picker = test.Phone.Run(() => ((DeviceSelectionPage)test.FirstTab).FindByName<Picker>("picker"));
             Assert.True(test.Phone.WaitFor(() => picker.Items.Count == 3), test.Phone.Screen());

@@ -20,11 +20,7 @@ namespace ixlaZo.Tests
         public void PatientRecordsWithTheRingAndTheRecordingIsQueuedForUpload()
         {
             using var test = TestPhone.Start();
-            test.Phone.Run(async () =>
-            {
-                await test.Settings.SetRegionCode("US");
-                await test.Settings.SetPatientID("P-1001");
-            });
+            test.StorePatient();
             test.PairRing();
             test.Restart();
 

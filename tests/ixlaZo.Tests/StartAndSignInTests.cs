@@ -20,11 +20,7 @@ namespace ixlaZo.Tests
             Assert.Equal(new[] { AppResources.SignIn, AppResources.History, AppResources.Settings },
                 test.Phone.Run(() => ((TabbedPage)test.Phone.App.MainPage).Children.Select(c => c.Title).ToArray()));
 
-            test.Phone.Run(async () =>
-            {
-                await test.Settings.SetRegionCode("US");
-                await test.Settings.SetPatientID("P-1001");
-            });
+            test.StorePatient();
             test.Restart();
             Assert.IsType<DeviceSelectionPage>(test.FirstTab);
 

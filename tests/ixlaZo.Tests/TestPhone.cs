@@ -73,6 +73,14 @@ namespace ixlaZo.Tests
             Assert.True(Phone.WaitFor(() => DependencyService.Get<SecureAppSettings>().patientID == patientId), Phone.Screen());
         }
 
+        /// <summary>Stores a signed-in patient in the app's settings, as sign-in does (without a server session).</summary>
+        public void StorePatient(string patientId = "P-1001") => Phone.Run(async () =>
+        {
+            var settings = DependencyService.Get<SecureAppSettings>();
+            await settings.SetRegionCode("US");
+            await settings.SetPatientID(patientId);
+        });
+
         /// <summary>Stores the simulated ring as the paired recorder, as recorder selection does.</summary>
         public void PairRing() => Phone.Run(async () =>
         {
