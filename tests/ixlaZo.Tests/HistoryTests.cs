@@ -4,6 +4,7 @@ using System.Threading;
 
 using Shiny;
 using Shiny.Net.Http;
+using Shiny.Net.Http.Infrastructure;
 using Xamarin.Forms;
 using Xunit;
 
@@ -24,11 +25,20 @@ namespace ixlaZo.Tests
             TestPhone.WriteRecording(recordings, "older", 1797500000);
             TestPhone.WriteRecording(recordings, "newer", 1797600000);
             using var test = TestPhone.Start(dataFolder: folder);
-
-            test.Phone.Execute("tab 1");
             var history = test.Phone.Run(() => (ItemsViewModel)((NavigationPage)((TabbedPage)test.Phone.App.MainPage).Children[1]).CurrentPage.BindingContext);
+
+            // An upload finishing before History is first opened must not keep the stored recordings out of the list.
+            test.Phone.Run(async () =>
+            {
+                var item = await DependencyService.Get<IDataStore<Item>>().GetItemAsync("newer");
+                item.UploadStatus = AppResources.UploadStatusCompleted;
+                MessagingCenter.Send(new SITransferJob(null, null, null, null, null), "UpdateItem", item);
+            });
+            Assert.True(test.Phone.WaitFor(() => history.Items.Count == 1), test.Phone.Screen());
+            test.Phone.Execute("tab 1");
             Assert.True(test.Phone.WaitFor(() => history.Items.Count == 2), test.Phone.Screen());
             Assert.Equal(new[] { "newer", "older" }, test.Phone.Run(() => history.Items.Select(i => i.StudyID).ToArray()));
+            Assert.Equal(AppResources.UploadStatusCompleted, test.Phone.Run(() => history.Items[0].UploadStatus));
         }
 
         [Fact]

@@ -14,6 +14,7 @@ namespace ixlaZo.Views
         public static string id = "W;";
 
         readonly ItemsViewModel viewModel;
+        bool loaded;
 
         public ItemsPage()
         {
@@ -28,8 +29,12 @@ namespace ixlaZo.Views
         {
             base.OnAppearing();
 
-            if (viewModel.Items.Count == 0)
+            // An upload's status update may insert an item before the first load, so load once by flag.
+            if (!loaded)
+            {
+                loaded = true;
                 viewModel.LoadItemsCommand.Execute(null);
+            }
         }
     }
 }
