@@ -15,7 +15,6 @@ namespace ixlaZo.Tests
     public class RecorderTests
     {
         [Theory]
-        [InlineData("SI PO4 P4R21047", TestPhone.RingSerial, TestPhone.RingUuid)]
         [InlineData("Nonin3150_501234567", "501234567", "00000000-0000-0000-0000-001c05a34567")]
         public void PatientPairsARecorder(string name, string serial, string uuid)
         {

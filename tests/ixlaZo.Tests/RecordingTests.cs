@@ -11,18 +11,25 @@ using Xunit;
 using ixlaZo.Models;
 using ixlaZo.Resources;
 using ixlaZo.Services;
+using ixlaZo.Views;
 
 namespace ixlaZo.Tests
 {
     public class RecordingTests
     {
-        [Fact]
-        public void PatientRecordsWithTheRingAndTheRecordingIsQueuedForUpload()
+        [Theory]
+        [InlineData("SI PO4 P4R21047", TestPhone.RingSerial, "SIPO4", new[] { "Pleth", "SpO2", "ActivityCount", "Battery Percentage" })]
+        [InlineData("O2 O2C30512", "O2C30512", "ViatomCheckmeO2", new[] { "Pleth", "SpO2", "Battery Percentage" })]
+        public void PatientPairsRecordsAndTheRecordingIsQueuedForUpload(string name, string serial, string deviceType, string[] channels)
         {
             using var test = TestPhone.Start();
             test.StorePatient();
-            test.PairRing();
             test.Restart();
+            var picker = test.Phone.Run(() => ((DeviceSelectionPage)test.FirstTab).FindByName<Picker>("picker"));
+            Assert.True(test.Phone.WaitFor(() => picker.Items.Contains(name)), test.Phone.Screen());
+            test.Phone.Run(() => picker.SelectedIndex = picker.Items.IndexOf(name));
+            test.Phone.Tap(AppResources.Connect);
+            Assert.True(test.Phone.WaitFor(() => test.FirstTab is ActiveRecordingPage, 30000), test.Phone.Screen());
 
             test.Phone.Tap("[play]");
             test.Answer(AppResources.BeforeYouStartRecordingRecommendations_Android, AppResources.Start);
@@ -30,23 +37,26 @@ namespace ixlaZo.Tests
             Assert.True(test.Phone.WaitFor(() => recording.RecordingState == Recording.eRecordingState.Recording && recording.SpO2Indicator >= 95
                 && recording.HRIndicator >= 60 && Directory.GetFiles(test.Recordings, "*.s18").Any(), 30000), test.Phone.Screen());
             Thread.Sleep(3000);
+            using (var log = new StreamReader(new FileStream(Path.Combine(test.Phone.DataFolder, "phone.log"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                Assert.DoesNotContain("Streaming Interrupted", log.ReadToEnd());
             test.Phone.Tap("[stop]");
             test.Answer(AppResources.AreYouSureStopRecording, AppResources.Yes);
             test.Answer(AppResources.PendingUploadDialog, AppResources.OK);
 
             var path = Directory.GetFiles(test.Recordings, "*.s18").Single();
-            Assert.Matches(@"/SIPO4-P4R21047-\d{4}(-\d\d){5}\.s18$", path);
+            Assert.Matches($@"/{deviceType}-{serial}-\d{{4}}(-\d\d){{5}}\.s18$", path);
             var file = new S18RecordingFile();
             Assert.True(file.Open(path, FileAccess.Read));
             file.Close();
             Assert.Equal("P-1001", file.PatientID);
-            Assert.Equal(TestPhone.RingSerial, file.DeviceID);
-            Assert.StartsWith("SER|P4R21047,DEVTYPE|SIPO4,CDMAN|", file.IDList);
+            Assert.Equal(serial, file.DeviceID);
+            Assert.StartsWith($"SER|{serial},DEVTYPE|{deviceType},CDMAN|", file.IDList);
             var records = RecordingFileTests.ReadRecords(path);
-            Assert.Equal(new object[] { "Pleth", "SpO2", "ActivityCount", "Battery Percentage" }, records.Where(r => (string)r[0] == "D").Select(r => r[2]));
+            var described = records.Where(r => (string)r[0] == "D").ToList();
+            Assert.Equal(channels, described.Select(r => (string)r[2]));
             Assert.Contains(records, r => (string)r[0] == "E");
-            foreach (var channel in new[] { 1, 2, 3, 4 })
-                Assert.Contains(records, r => (string)r[0] == "P" && (int)r[2] == channel);
+            // Every described channel has packets, and no packet is for a channel without a descriptor.
+            Assert.Equal(described.Select(r => (int)r[1]).OrderBy(c => c), records.Where(r => (string)r[0] == "P").Select(r => (int)r[2]).Distinct().OrderBy(c => c));
 
             var json = JsonConvert.DeserializeObject<Item>(File.ReadAllText(Path.ChangeExtension(path, ".json")));
             Assert.Equal(file.StudyID, json.StudyID);

@@ -526,6 +526,7 @@ namespace ixlaZo.Services
                                     Serilog.Log.Error(e, "RequestWaveform: Exception trapped during actigraphy descriptor processing.");
                                     throw e;
                                 }
+                            }
 
                                 // Battery Percentage
                                 if (_channelMap.ContainsKey(_chIdxBatPct))
@@ -562,7 +563,6 @@ namespace ixlaZo.Services
                                         throw e;
                                     }
                                 }
-                            }
                         }
                     }
 

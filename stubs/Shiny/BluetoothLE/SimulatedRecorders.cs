@@ -63,7 +63,7 @@ namespace Shiny.BluetoothLE
         readonly List<byte> _request = new List<byte>();
         readonly object _sendGate = new object();
         readonly Stopwatch _clock = Stopwatch.StartNew();
-        double _lastWave, _lastAcc, _owedSamples;
+        double _lastWave, _lastAcc, _owedSamples = 250;   // on the finger before the first connect: it holds its last 2 s
 
         public SimulatedViatom(string name, string uuid, string serial, string model, string softwareVer, bool hasAcc) : base(name, uuid)
         {
@@ -83,8 +83,8 @@ namespace Shiny.BluetoothLE
         {
             lock (_request)
                 _request.Clear();
-            _lastWave = _lastAcc = _clock.Elapsed.TotalSeconds;
-            _owedSamples = 0;
+            // The pleth is measured while disconnected too, so the first poll after a connect hands over what it holds.
+            _lastAcc = _clock.Elapsed.TotalSeconds;
         }
 
         void OnWrite(byte[] chunk)
