@@ -1,9 +1,10 @@
 // Stand-in for the vendor's cloud: patient sign-in, upload authorization and the S3 buckets
 // (path style), which keep uploaded objects as files <SERVER_HOME>/<bucket>/<key>.
-// Sessions and recorder ties live in memory.
+// Sessions and recorder ties are kept in <SERVER_HOME>/state.json, so they outlive a restart.
 using System.Collections.Concurrent;
 using System.Globalization;
 using System.Text;
+using System.Text.Json;
 
 namespace Server
 {
@@ -19,6 +20,7 @@ namespace Server
         static readonly string[] Buckets = { "ixlazo-us", "ixlazo-cn", "ixlazo-ae" };
 
         record Session(string AccessToken, string PatientId);
+        record State(ConcurrentDictionary<string, Session> Sessions, ConcurrentDictionary<string, string> SerialOwners);
         record SignInRequest(string? patientId, string? dateOfBirth, string? appUUID);
         record SetupUploadRequest(string? serialNumber);
 
@@ -38,8 +40,21 @@ namespace Server
             var incoming = Directory.CreateDirectory(Path.Combine(home, ".incoming")).FullName;
             Console.WriteLine("SERVER_HOME " + home);
 
-            var sessions = new ConcurrentDictionary<string, Session>();     // authId → session
-            var serialOwners = new ConcurrentDictionary<string, string>();  // recorder serial → patient
+            var statePath = Path.Combine(home, "state.json");
+            var state = File.Exists(statePath)
+                ? JsonSerializer.Deserialize<State>(File.ReadAllText(statePath))!
+                : new State(new ConcurrentDictionary<string, Session>(), new ConcurrentDictionary<string, string>());
+            var sessions = state.Sessions;          // authId → session
+            var serialOwners = state.SerialOwners;  // recorder serial → patient
+            void SaveState()
+            {
+                lock (state)
+                {
+                    var temp = Path.Combine(incoming, "state.json");
+                    File.WriteAllText(temp, JsonSerializer.Serialize(state));
+                    Publish(temp, statePath);
+                }
+            }
             var uploads = new ConcurrentDictionary<string, string>();       // multipart upload id → folder of its parts
 
             // One console line per request: method, path, status and what happened.
@@ -76,6 +91,7 @@ namespace Server
                 var session = new Session(Guid.NewGuid().ToString("N"), body.patientId);
                 var sessionId = Guid.NewGuid().ToString("N");
                 sessions[sessionId] = session;
+                SaveState();
                 ctx.Items["outcome"] = "patient " + body.patientId + " signed in";
                 return Results.Json(new { error = "0", siData = new { authId = sessionId, accessToken = session.AccessToken } });
             });
@@ -91,6 +107,7 @@ namespace Server
                 // The first patient to upload from a recorder owns it.
                 var serial = body.serialNumber ?? "";
                 var owner = serialOwners.GetOrAdd(serial, session.PatientId);
+                SaveState();
                 if (owner != session.PatientId)
                 {
                     ctx.Items["outcome"] = "error 209: recorder " + serial + " belongs to " + owner;
