@@ -106,8 +106,9 @@ namespace Server
                 }
                 // The first patient to upload from a recorder owns it.
                 var serial = body.serialNumber ?? "";
-                var owner = serialOwners.GetOrAdd(serial, session.PatientId);
-                SaveState();
+                if (serialOwners.TryAdd(serial, session.PatientId))
+                    SaveState();
+                var owner = serialOwners[serial];
                 if (owner != session.PatientId)
                 {
                     ctx.Items["outcome"] = "error 209: recorder " + serial + " belongs to " + owner;

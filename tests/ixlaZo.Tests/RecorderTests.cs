@@ -6,7 +6,6 @@ using Shiny.BluetoothLE;
 using Xamarin.Forms;
 using Xunit;
 
-using ixlaZo.Resources;
 using ixlaZo.Services;
 using ixlaZo.Views;
 
@@ -25,10 +24,7 @@ namespace ixlaZo.Tests
             Assert.True(test.Phone.WaitFor(() => picker.Items.Count == 3), test.Phone.Screen());
             Assert.DoesNotContain(test.Phone.Run(() => picker.Items.ToList()), n => n.StartsWith("HR Belt"));
 
-            test.Phone.Run(() => picker.SelectedIndex = picker.Items.IndexOf(name));
-            test.Phone.Tap(AppResources.Connect);
-
-            Assert.True(test.Phone.WaitFor(() => test.FirstTab is ActiveRecordingPage, 30000), test.Phone.Screen());
+            test.ConnectRecorder(name);
             Assert.Equal(serial, test.Settings.deviceID);
             Assert.Equal(uuid, test.Settings.deviceUUID);
         }

@@ -11,7 +11,6 @@ using Xunit;
 using ixlaZo.Models;
 using ixlaZo.Resources;
 using ixlaZo.Services;
-using ixlaZo.Views;
 
 namespace ixlaZo.Tests
 {
@@ -25,11 +24,7 @@ namespace ixlaZo.Tests
             using var test = TestPhone.Start();
             test.StorePatient();
             test.Restart();
-            var picker = test.Phone.Run(() => ((DeviceSelectionPage)test.FirstTab).FindByName<Picker>("picker"));
-            Assert.True(test.Phone.WaitFor(() => picker.Items.Contains(name)), test.Phone.Screen());
-            test.Phone.Run(() => picker.SelectedIndex = picker.Items.IndexOf(name));
-            test.Phone.Tap(AppResources.Connect);
-            Assert.True(test.Phone.WaitFor(() => test.FirstTab is ActiveRecordingPage, 30000), test.Phone.Screen());
+            test.ConnectRecorder(name);
 
             test.Phone.Tap("[play]");
             test.Answer(AppResources.BeforeYouStartRecordingRecommendations_Android, AppResources.Start);

@@ -10,8 +10,10 @@ using Xunit;
 
 using ixlaZo;
 using ixlaZo.Models;
+using ixlaZo.Resources;
 using ixlaZo.Services;
 using ixlaZo.ViewModels.Forms;
+using ixlaZo.Views;
 using Jitbit.Utils;
 using Phone;
 using Server;
@@ -88,6 +90,16 @@ namespace ixlaZo.Tests
             await settings.SetDeviceID(RingSerial);
             await settings.SetDeviceUUID(RingUuid);
         });
+
+        /// <summary>Picks the recorder on recorder selection and taps Connect, as the patient does; waits for the dashboard.</summary>
+        public void ConnectRecorder(string name)
+        {
+            var picker = Phone.Run(() => ((DeviceSelectionPage)FirstTab).FindByName<Picker>("picker"));
+            Assert.True(Phone.WaitFor(() => picker.Items.Contains(name)), Phone.Screen());
+            Phone.Run(() => picker.SelectedIndex = picker.Items.IndexOf(name));
+            Phone.Tap(AppResources.Connect);
+            Assert.True(Phone.WaitFor(() => FirstTab is ActiveRecordingPage, 30000), Phone.Screen());
+        }
 
         public Page FirstTab => Phone.Run(() => ((NavigationPage)((TabbedPage)Phone.App.MainPage).Children[0]).CurrentPage);
 
