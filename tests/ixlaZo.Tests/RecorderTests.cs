@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 
+using Shiny;
 using Shiny.BluetoothLE;
 using Xamarin.Forms;
 using Xunit;
@@ -27,6 +28,21 @@ namespace ixlaZo.Tests
             test.ConnectRecorder(name);
             Assert.Equal(serial, test.Settings.deviceID);
             Assert.Equal(uuid, test.Settings.deviceUUID);
+        }
+
+        [Fact]
+        public void RecorderScanPausesAndResumesCycleAfterCycle()
+        {
+            using var test = TestPhone.Start();
+            var ble = test.Phone.Run(() => ShinyHost.Resolve<IBleManager>());
+            using (ble.ScanIntervalImproved(TimeSpan.FromSeconds(1), TimeSpan.FromSeconds(1)).Subscribe(_ => { }))
+            {
+                for (int cycle = 0; cycle < 2; cycle++)
+                {
+                    Assert.True(test.Phone.WaitFor(() => ble.IsScanning, 5000), $"scan {cycle}");
+                    Assert.True(test.Phone.WaitFor(() => !ble.IsScanning, 5000), $"pause {cycle}");
+                }
+            }
         }
 
         [Fact]

@@ -8,7 +8,8 @@ namespace Shiny.BluetoothLE
     {
         /// <summary>
         /// Starts a scan at once. When scanTime is not zero, the scan is paused after scanTime
-        /// elapses. A zero scanTime leaves the scan running until the subscription is disposed.
+        /// elapses and resumed after scanPauseTime, cycle after cycle. A zero scanTime leaves the
+        /// scan running until the subscription is disposed.
         /// </summary>
         public static IObservable<ScanResult> ScanIntervalImproved(this IBleManager bleManager,
             TimeSpan scanTime,
@@ -44,7 +45,7 @@ namespace Shiny.BluetoothLE
                         scanPauseSub?.Dispose();
                         Log.Information($"{nameof(ScanIntervalImproved)} is scheduling scan to execute for {scanTime.TotalSeconds} seconds.");
                         scanSub = scanObs.Subscribe(ob);
-                        scanStopSub = scanStopObs?.Subscribe();
+                        scanStopSub = scanStopObs?.Subscribe(Pause);
                     }
                 }
 
@@ -58,7 +59,7 @@ namespace Shiny.BluetoothLE
                         Log.Information($"{nameof(ScanIntervalImproved)} is pausing for {scanPauseTime.TotalSeconds} seconds.");
                         scanSub?.Dispose();
                         scanStopSub?.Dispose();
-                        scanPauseSub = scanPauseObs.Subscribe();
+                        scanPauseSub = scanPauseObs.Subscribe(_ => Resume());
                     }
                 }
 
@@ -80,7 +81,6 @@ namespace Shiny.BluetoothLE
                 // returned its disposer.
                 _ = Observable.Timer(TimeSpan.Zero)
                    .Subscribe(_ => Resume());
-                scanStopObs?.Subscribe(Pause);
 
                 // Disposing the subscription runs Stop. The flag then turns any pending timer
                 // callback into a no-op.

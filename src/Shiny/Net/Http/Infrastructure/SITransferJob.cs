@@ -266,7 +266,7 @@ namespace Shiny.Net.Http.Infrastructure
                             return taskResult;
 
                         default:
-                            item.UploadStatus = AppResources.UploadStatusServerErrorError + response.StatusCode.ToString();
+                            item.UploadStatus = AppResources.UploadStatusServerErrorError + data["error"].ToString();
                             MessagingCenter.Send<SITransferJob, Item>(this, "UpdateItem", item);
                             taskResult = new HttpTransfer(request.Id ?? "", "", request.LocalFile ?? "", true, request.UseMeteredConnection,
                                 null,
