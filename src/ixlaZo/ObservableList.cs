@@ -29,10 +29,12 @@ namespace ixlaZo {
         /// Adds through Items so no per-item events fire, then raises a single notification.
         /// </summary>
         public virtual void AddRange(IEnumerable<T> items) {
-            foreach (var item in items)  {
+            var added = new List<T>(items);
+            var index = this.Count;
+            foreach (var item in added)  {
                 this.Items.Add(item);
             }
-            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, items));
+            OnCollectionChanged(new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, added, index));
         }
 
         public virtual void ReplaceAll(IEnumerable<T> items)

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 
 using Shiny;
 using Shiny.BluetoothLE;
@@ -24,6 +25,11 @@ namespace ixlaZo.Tests
             var picker = test.Phone.Run(() => ((DeviceSelectionPage)test.FirstTab).FindByName<Picker>("picker"));
             Assert.True(test.Phone.WaitFor(() => picker.Items.Count == 3), test.Phone.Screen());
             Assert.DoesNotContain(test.Phone.Run(() => picker.Items.ToList()), n => n.StartsWith("HR Belt"));
+            // A recorder picked as soon as it is listed stays picked; a cleared selection is taken.
+            test.Phone.Run(() => picker.SelectedIndex = 0);
+            Thread.Sleep(1500);
+            Assert.Equal((3, 0), test.Phone.Run(() => (picker.Items.Count, picker.SelectedIndex)));
+            test.Phone.Run(() => picker.SelectedIndex = -1);
 
             test.ConnectRecorder(name);
             Assert.Equal(serial, test.Settings.deviceID);

@@ -48,7 +48,12 @@ namespace ixlaZo.Tests
             EnterPasswords(test, "secret", "secret");
             Assert.True(test.Phone.WaitFor(() => settings.IsReserachModeOn && PopupNavigation.Instance.PopupStack.Count == 0));
 
+            // With no stored password (storage reset), no password turns it off.
+            test.Phone.Run(() => SecureStorage.Remove("researchmodepassword"));
             test.Phone.Tap(AppResources.TurnOff);
+            EnterPasswords(test, "secret");
+            test.Answer(AppResources.PassWordDoesNotMatch, AppResources.OK);
+            test.Phone.Run(() => SecureStorage.SetAsync("researchmodepassword", "secret"));
             EnterPasswords(test, "wrong");
             test.Answer(AppResources.PassWordDoesNotMatch, AppResources.OK);
             Assert.True(settings.IsReserachModeOn);

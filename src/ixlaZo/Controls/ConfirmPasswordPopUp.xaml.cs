@@ -97,7 +97,7 @@ namespace ixlaZo.Controls
             {
                 // Turning research mode off needs the stored password. On a match the stored value
                 // is cleared.
-                if (!(await SecureStorage.GetAsync("researchmodepassword")).Equals(EnterPasswordEntry.Text))
+                if ((await SecureStorage.GetAsync("researchmodepassword"))?.Equals(EnterPasswordEntry.Text) != true)
                 {
                     await _dialogs.Alert(AppResources.PassWordDoesNotMatch);
                     return;
@@ -141,7 +141,7 @@ namespace ixlaZo.Controls
             }, isConfirmPassword);
 
             await (navigation?.PushPopupAsync(confirmPasswordPopUp) ?? Task.CompletedTask);
-            return await completionSource.Task;
+            return navigation != null && await completionSource.Task;
         }
         #endregion
 

@@ -16,7 +16,7 @@ namespace ixlaZo.Helpers
   [ContentProperty( "Text" )]
   public class TranslateExtension : IMarkupExtension
   {
-    const string ResourceId = "ixlaZo.ReSources.AppResources";
+    const string ResourceId = "ixlaZo.Resources.AppResources";
 
     static readonly Lazy<ResourceManager> resmgr = new Lazy<ResourceManager>(
         () => new ResourceManager(

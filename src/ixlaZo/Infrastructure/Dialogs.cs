@@ -35,6 +35,7 @@ namespace ixlaZo.Infrastructure
 
     public override async Task Alert(string message, string title = null, string dismissText = null)
     {
+      _alertDialogConfiguration.TintColor = Color.Accent;
       try
       {
         bool? result = null;
@@ -73,9 +74,8 @@ namespace ixlaZo.Infrastructure
 
     public Task<bool> Snackbar(string message, int durationMillis = 3000, string actionText = null)
     {
-      if (_bCollection == null)
+      if (System.Threading.Interlocked.CompareExchange(ref _bCollection, new BlockingCollection<string>(), null) == null)
       {
-        _bCollection = new BlockingCollection<string>();
         _bCollection.Add(message);
         var thread = new Task(async () =>
         {
@@ -90,8 +90,7 @@ namespace ixlaZo.Infrastructure
             }
             else
             {
-              snackbar?.DismissAsync();
-              snackbar = null;
+              await Device.InvokeOnMainThreadAsync(() => { snackbar?.DismissAsync(); snackbar = null; });
             }
           }
         });

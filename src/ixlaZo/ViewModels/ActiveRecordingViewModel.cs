@@ -114,7 +114,11 @@ namespace ixlaZo.ViewModels
                             }
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception ex)
+                    {
+                        Log.Warning(ex, "Recording control failed.");
+                        await _dialogs.Alert(ex.Message);
+                    }
                 });
             PendingUploadBannerCommand = new Command(
                 async () =>
@@ -143,7 +147,11 @@ namespace ixlaZo.ViewModels
 
                         }
                     }
-                    catch (Exception ex) { }
+                    catch (Exception ex)
+                    {
+                        Log.Warning(ex, "Upload retry failed.");
+                        await _dialogs.Alert(ex.Message);
+                    }
 
                 });
 

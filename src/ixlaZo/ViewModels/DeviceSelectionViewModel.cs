@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Resources;
 using System.Threading;
 using System.Threading.Tasks;
@@ -110,7 +111,7 @@ public class DeviceSelectionViewModel : BaseViewModel
         {
             _selectedDeviceIndex = value;
 
-            if (DeviceItems?.Count > 0 && _selectedDeviceIndex < DeviceItems.Count)
+            if (DeviceItems?.Count > 0 && _selectedDeviceIndex >= 0 && _selectedDeviceIndex < DeviceItems.Count)
             {
                 _curSelectedSerNum = DeviceItems[_selectedDeviceIndex];
                 _prevSelectedSerNum = _curSelectedSerNum;
@@ -136,6 +137,7 @@ public class DeviceSelectionViewModel : BaseViewModel
                 unsubscriber = null;
 
                 _curSelectedSerNum = String.Empty;
+                peripherals.Clear();
                 for (int i = DeviceItems.Count - 1; i >= 0; i--)
                 {
                     DeviceItems.RemoveAt(i);
@@ -191,6 +193,7 @@ public class DeviceSelectionViewModel : BaseViewModel
                 Header = AppResources.SelectRecorder;
                 unsubscriber = _bleMgr
                     .ScanIntervalImproved(_scanDutyOnTime, _scanDutyOffTime)
+                    .ObserveOn(SynchronizationContext.Current)
                     .Subscribe(x =>
                     {
                         if (!String.IsNullOrEmpty(x.Peripheral.Name))
@@ -253,7 +256,8 @@ public class DeviceSelectionViewModel : BaseViewModel
                 {
                     if (String.Compare(p.Name, _curSelectedSerNum) == 0)
                     {
-                        recorder = await RecordingDeviceFactory.CreateRecordingDevice(p.Uuid, new CancellationTokenSource(30000).Token);
+                        using (var cts = new CancellationTokenSource(30000))
+                            recorder = await RecordingDeviceFactory.CreateRecordingDevice(p.Uuid, cts.Token);
                         break;
                     }
                 }
@@ -271,7 +275,7 @@ public class DeviceSelectionViewModel : BaseViewModel
                                 await _dialogs.Alert(AppResources.NeedToPairNoninFirst, AppResources.NeedToPairNoninFirst_Title, null);
                                 deviceSelectionState = DeviceSelectionState.PrepareForScan;
                                 IsBusy = false;
-                                ExecuteDeviceSelection();
+                                await ExecuteDeviceSelection();
                                 break;
                             }
 
@@ -342,7 +346,7 @@ public class DeviceSelectionViewModel : BaseViewModel
                     }
                     deviceSelectionState = DeviceSelectionState.PrepareForScan;
                     IsBusy = false;
-                    ExecuteDeviceSelection();
+                    await ExecuteDeviceSelection();
                 }
                 break;
         }

@@ -31,7 +31,7 @@ namespace ixlaZo.Views
 
             if (isFirstLoad)
             {
-                Initialize();
+                await Initialize();
 
                 await (vm?.ExecuteDeviceSelection(true) ?? Task.CompletedTask);
             }
@@ -39,7 +39,7 @@ namespace ixlaZo.Views
             isFirstLoad = false;
         }
 
-        private async void Initialize()
+        private async Task Initialize()
         {
             await Task.Delay(1000);
 
