@@ -50,10 +50,12 @@ namespace ixlaZo.Tests
             File.WriteAllText(uploaded + ".stamp_upload_completed", "");
             var pending = TestPhone.WriteRecording(recordings, "pending", 1797600000);
             var withoutJson = TestPhone.WriteRecording(recordings, "without-json", 1797700000, json: false);
+            var truncated = TestPhone.WriteRecording(recordings, "truncated-json", 1797800000);
+            File.WriteAllText(Path.ChangeExtension(truncated, ".json"), "{\"StudyID\":\"trunc");
             using var test = TestPhone.Start(dataFolder: folder);
 
             var items = test.Phone.Run(() => DependencyService.Get<IDataStore<Item>>().GetItemsAsync()).ToDictionary(i => i.StudyID);
-            Assert.Equal(new[] { "pending", "uploaded", "without-json" }, items.Keys.OrderBy(k => k));
+            Assert.Equal(new[] { "pending", "truncated-json", "uploaded", "without-json" }, items.Keys.OrderBy(k => k));
             Assert.False(items["uploaded"].UploadPending);
             Assert.Equal(AppResources.UploadStatusCompleted, items["uploaded"].UploadStatus);
             Assert.False(File.Exists(uploaded));
@@ -62,7 +64,7 @@ namespace ixlaZo.Tests
             Assert.True(items["without-json"].UploadPending);
             Assert.True(File.Exists(Path.ChangeExtension(withoutJson, ".json")));
             Assert.True(SpinWait.SpinUntil(() => test.Phone.Run(() => ShinyHost.Resolve<IHttpTransferManager>().GetTransfers())
-                .Select(t => t.Identifier).OrderBy(t => t).SequenceEqual(new[] { "pending", "without-json" }), 10000));
+                .Select(t => t.Identifier).OrderBy(t => t).SequenceEqual(new[] { "pending", "truncated-json", "without-json" }), 10000));
         }
     }
 }

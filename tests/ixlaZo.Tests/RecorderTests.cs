@@ -73,6 +73,8 @@ namespace ixlaZo.Tests
             var good = Receive(Response(0x0000, data, crcFix: 0));
             Assert.Equal(data, good.DATA);
             Assert.Equal(0, good.PKT_NR);
+            // An acknowledgement without data.
+            Assert.Empty(Receive(Response(0x0000, new byte[0], crcFix: 0)).DATA);
 
             Assert.Null(Receive(Response(0x0000, data, crcFix: 1)));
             // A pleth answer when no pleth request is outstanding.

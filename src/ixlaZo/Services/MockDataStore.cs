@@ -63,7 +63,15 @@ namespace ixlaZo.Services
                 // listed under the same StudyID.
                 foreach (string jsonFile in FilterFiles(folderPath, ".json"))
                 {
-                    Item? item = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
+                    // Unreadable metadata is skipped like empty metadata, so the scan goes on.
+                    Item? item = null;
+                    try
+                    {
+                        item = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
+                    }
+                    catch (Newtonsoft.Json.JsonException)
+                    {
+                    }
                     if (item == null)
                     {
                         Log.Warning("Failed to parse " + Path.GetFileName(jsonFile));
@@ -182,7 +190,15 @@ namespace ixlaZo.Services
                         if (File.Exists(jsonFile)) //Will happen if for some reason the S18 file didn't get deleted but got uploaded
                         {
                             //Store this in case we need to remove it from uploads
-                            Item? dupeItem = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
+                            Item? dupeItem = null;
+                            try
+                            {
+                                dupeItem = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
+                            }
+                            catch (Newtonsoft.Json.JsonException)
+                            {
+                                Log.Warning("Failed to parse " + Path.GetFileName(jsonFile));
+                            }
                             idToRemove = dupeItem?.StudyID ?? string.Empty;
                         }
                         // Overwrites any existing metadata with the values read from the
@@ -207,8 +223,7 @@ namespace ixlaZo.Services
 
                             //Mark it as complete
                             item.UploadPending = false;
-                            // Unlike the JSON pass, this branch does not check IsFileLenValid.
-                            item.UploadStatus = AppResources.UploadStatusCompleted;
+                            item.UploadStatus = (item.IsFileLenValid ? AppResources.UploadStatusCompleted : AppResources.UploadStatusCompletedTooShort);
                         }
                         else
                         {
@@ -318,6 +333,7 @@ namespace ixlaZo.Services
         {
             var oldItem = items.Where((Item arg) => arg.StudyID == id).FirstOrDefault();
             items.Remove(oldItem);
+            AllUploadsCompleted = !items.Any(i => i.UploadPending);
 
             return await Task.FromResult(true);
         }

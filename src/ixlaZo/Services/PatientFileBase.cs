@@ -139,7 +139,7 @@ namespace ixlaZo.Services {
     private bool ReadHeader() {
       try {
         using (MemoryStream ms = new MemoryStream()) {
-          using (System.IO.BinaryReader br = new System.IO.BinaryReader(fs)) {
+          using (System.IO.BinaryReader br = new System.IO.BinaryReader(fs, Encoding.UTF8, true)) {
             byte[] b = br.ReadBytes(1440);
             UInt16 x = CRC16.crc16(b);
             if (br.ReadUInt16() != x) {

@@ -35,7 +35,8 @@ namespace ixlaZo.Services
 {
     /// <summary>
     /// Drives one recording session from connect to upload and exposes live heart rate, SpO2,
-    /// battery and state to bound UI. The state returns to Idle only at the end of Start.
+    /// battery and state to bound UI. The state returns to Idle at the end of Start, or at once
+    /// when the selected recorder is not known.
     /// </summary>
     public class Recording : INotifyPropertyChanged
     {
@@ -106,11 +107,14 @@ namespace ixlaZo.Services
                 Log.Information($"Resume requested in {BackGroundStr}, thread ID {Task.CurrentId}, already in progress");
                 return;
             }
+            // Leaves Idle before the first await, so a second Start returns at the check above.
+            RecordingState = eRecordingState.ConnectingToDevice;
             var bulby = await _bleMgr.GetKnownPeripheral(_secureAppSettings.deviceUUID);
-            // With no known device, Start returns before the state changes, so it stays Idle.
+            // With no known device, Start returns to Idle.
             if (bulby == null)
             {
                 Log.Information("Unable to retrieve selected device from BLE manager.");
+                RecordingState = eRecordingState.Idle;
                 return;
             }
 
@@ -125,31 +129,30 @@ namespace ixlaZo.Services
             _userCancellation = new CancellationTokenSource();
 
 
-            RecordingState = eRecordingState.ConnectingToDevice;
             do //The whole recording loop
             {
                 Log.Information($"Resuming recording in {BackGroundStr}, thread ID {Thread.CurrentThread.ManagedThreadId}");
                 await Task.Delay(1000);  // 1 Second delay to make sure appropriate dialogs have been dismissed
 
-                // A retry disconnects the previous recorder before building a new one for the same
-                // device.
-                if (_recorder != null)
-                    await _recorder.Disconnect();
-                _recorder = await RecordingDeviceFactory.CreateRecordingDevice(_secureAppSettings.deviceUUID, _userCancellation.Token);
-
-                if (_recorder != null)
-                {
-
-                    _recorder.HRReadyEvent += new HRPush(UpdateHRIndicator);
-                    _recorder.SpO2ReadyEvent += new SpO2Push(UpdateSpO2Indicator);
-                    _recorder.BatteryPctReadyEvent += new BatteryPctPush(UpdateBatteryPctIndicator);
-                    _recorder.ChannelDescriptorReadyEvent += new ChannelDescriptorPush(DescriptorReceived);
-                    _recorder.ChannelDataReadyEvent += new ChannelDataPush(PacketReceived);
-                    _recorder.LossOfSignalEvent += new LossOfSignalPush(LossOfSignalIndicator);
-                }
-
                 try
                 {
+                    // A retry disconnects the previous recorder before building a new one for the same
+                    // device.
+                    if (_recorder != null)
+                        await _recorder.Disconnect();
+                    _recorder = await RecordingDeviceFactory.CreateRecordingDevice(_secureAppSettings.deviceUUID, _userCancellation.Token);
+
+                    if (_recorder != null)
+                    {
+
+                        _recorder.HRReadyEvent += new HRPush(UpdateHRIndicator);
+                        _recorder.SpO2ReadyEvent += new SpO2Push(UpdateSpO2Indicator);
+                        _recorder.BatteryPctReadyEvent += new BatteryPctPush(UpdateBatteryPctIndicator);
+                        _recorder.ChannelDescriptorReadyEvent += new ChannelDescriptorPush(DescriptorReceived);
+                        _recorder.ChannelDataReadyEvent += new ChannelDataPush(PacketReceived);
+                        _recorder.LossOfSignalEvent += new LossOfSignalPush(LossOfSignalIndicator);
+                    }
+
                     await _recorder.Connect(_userCancellation.Token);
 
                     await _recorder.GetDeviceInformation(_userCancellation.Token);
@@ -221,46 +224,56 @@ namespace ixlaZo.Services
                                                                                                             // If cancellation is requested, user has done so and we must reset the state.
 
 
+            // A failed teardown is logged, and the foreground recording still stops and the state
+            // returns to Idle below.
+            try
+            {
                 if (_recorder != null)
-            {
-                await _recorder.Disconnect();
-                _recorder.HRReadyEvent -= new HRPush(UpdateHRIndicator);
-                _recorder.SpO2ReadyEvent -= new SpO2Push(UpdateSpO2Indicator);
-                _recorder.BatteryPctReadyEvent -= new BatteryPctPush(UpdateBatteryPctIndicator);
-                _recorder.ChannelDescriptorReadyEvent -= new ChannelDescriptorPush(DescriptorReceived);
-                _recorder.ChannelDataReadyEvent -= new ChannelDataPush(PacketReceived);
-                _recorder.CancelConnection();
-                _recorder = null;
-            }
-
-            // A file exists only if a channel descriptor arrived during the session. It is
-            // finalized and closed before its length is read, so the length check sees the
-            // complete file.
-            if (outputFile != null)
-            {
-                outputFile.FinalizeRecording();
-                outputFile.Close();
-                var recordingItem = PropMapper<S18RecordingFile, Item>.From(outputFile);
-                recordingItem.FullPath = filePath;
-                recordingItem.UploadPending = true;
-                recordingItem.UploadStatus = "Upload Status: Pending";
-                recordingItem.ParseIDList();
-                var fileInfo = new FileInfo(filePath);
-                recordingItem.IsFileLenValid = fileInfo.Length >= DaltaRixDataType.GetFileLenMinGood(recordingItem.daltaRixSleepDataType);
-                // The metadata JSON sits beside the recording under the same base name, with a
-                // .json extension.
-                var jsonName = Path.GetFileNameWithoutExtension(recordingItem.FullPath) + ".json";
-                var justDirectory = Path.GetDirectoryName(recordingItem.FullPath);
-                var justJsonName = Path.Combine(justDirectory, jsonName);
-                File.WriteAllText(justJsonName, JsonConvert.SerializeObject(recordingItem));
-                MessagingCenter.Send(this, "AddItem", recordingItem);
-                // The file is queued as an upload that may use metered connections.
-                var outputTransfer = new HttpTransferRequest(outputFile.StudyID, filePath, true)
                 {
-                    HttpMethod = HttpMethod.Put,
-                    UseMeteredConnection = true,
-                };
-                await httpTransfers.Enqueue(outputTransfer);
+                    await _recorder.Disconnect();
+                    _recorder.HRReadyEvent -= new HRPush(UpdateHRIndicator);
+                    _recorder.SpO2ReadyEvent -= new SpO2Push(UpdateSpO2Indicator);
+                    _recorder.BatteryPctReadyEvent -= new BatteryPctPush(UpdateBatteryPctIndicator);
+                    _recorder.ChannelDescriptorReadyEvent -= new ChannelDescriptorPush(DescriptorReceived);
+                    _recorder.ChannelDataReadyEvent -= new ChannelDataPush(PacketReceived);
+                    _recorder.LossOfSignalEvent -= new LossOfSignalPush(LossOfSignalIndicator);
+                    _recorder.CancelConnection();
+                    _recorder = null;
+                }
+
+                // A file exists only if a channel descriptor arrived during the session. It is
+                // finalized and closed before its length is read, so the length check sees the
+                // complete file.
+                if (outputFile != null)
+                {
+                    outputFile.FinalizeRecording();
+                    outputFile.Close();
+                    var recordingItem = PropMapper<S18RecordingFile, Item>.From(outputFile);
+                    recordingItem.FullPath = filePath;
+                    recordingItem.UploadPending = true;
+                    recordingItem.UploadStatus = "Upload Status: Pending";
+                    recordingItem.ParseIDList();
+                    var fileInfo = new FileInfo(filePath);
+                    recordingItem.IsFileLenValid = fileInfo.Length >= DaltaRixDataType.GetFileLenMinGood(recordingItem.daltaRixSleepDataType);
+                    // The metadata JSON sits beside the recording under the same base name, with a
+                    // .json extension.
+                    var jsonName = Path.GetFileNameWithoutExtension(recordingItem.FullPath) + ".json";
+                    var justDirectory = Path.GetDirectoryName(recordingItem.FullPath);
+                    var justJsonName = Path.Combine(justDirectory, jsonName);
+                    File.WriteAllText(justJsonName, JsonConvert.SerializeObject(recordingItem));
+                    MessagingCenter.Send(this, "AddItem", recordingItem);
+                    // The file is queued as an upload that may use metered connections.
+                    var outputTransfer = new HttpTransferRequest(outputFile.StudyID, filePath, true)
+                    {
+                        HttpMethod = HttpMethod.Put,
+                        UseMeteredConnection = true,
+                    };
+                    await httpTransfers.Enqueue(outputTransfer);
+                }
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Recording teardown raised exception.");
             }
 
             filePath = "";
@@ -475,7 +488,7 @@ namespace ixlaZo.Services
                         throw new CriticalRecordingException(AppResources.CriticalRecordingException1);
                     }
                 }
-                catch (Exception e)
+                catch (Exception e) when (!(e is CriticalRecordingException))
                 {
                     Log.Error(e, "Failed to create recording file object.");
                     throw new CriticalRecordingException(AppResources.CriticalRecordingException2);

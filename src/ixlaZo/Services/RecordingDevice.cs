@@ -231,6 +231,7 @@ namespace ixlaZo.Services
                 //  https://shinylib.net/client/bluetoothle/central/
                 if (Device.RuntimePlatform == Device.iOS)
                 {
+                    unsubDisconnect?.Dispose();
                     unsubDisconnect = WhenDisconnected().Skip(1)
                         .Subscribe(async _ =>
                             {    // Retry on iOS requires loop delay.
@@ -240,6 +241,7 @@ namespace ixlaZo.Services
                             });
                 }
 
+                unsubConnectFailed?.Dispose();
                 unsubConnectFailed = DeviceRef.WhenConnectionFailed()
                     .Subscribe(async _ =>
                     {

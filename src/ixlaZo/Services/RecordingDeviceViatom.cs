@@ -118,13 +118,19 @@ namespace ixlaZo.Services
                                 }
                                 catch (Exception e)
                                 {
-                                    subject.OnError(e);
+                                    // Handed on as a failed response, as the parser does, so the
+                                    // subject stays open for later commands.
+                                    Serilog.Log.Warning(e, "Notification processing raised exception");
+                                    recvState = RecvState.Process_ACK_MAGIC;
+                                    recvBuff = null;
+                                    subject.OnNext(null);
                                 }
                             }
 
                             void do_this_on_exception(Exception ex)
                             {
-                                subject.OnError(ex);
+                                Serilog.Log.Warning(ex, "Notifications raised exception");
+                                subject.OnNext(null);
                             }
 
                             void do_this_on_unsubscribe()
@@ -351,9 +357,9 @@ namespace ixlaZo.Services
 
         public override async Task RequestWaveformData(CancellationToken cancellationToken)
         {
-            var timeoutTokenSource = new CancellationTokenSource();
+            using var timeoutTokenSource = new CancellationTokenSource();
             timeoutTokenSource.CancelAfter(PollingInterval);
-            var comboTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutTokenSource.Token);
+            using var comboTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutTokenSource.Token);
             try
             {
                 if (_channelMap.ContainsKey(_chIdxPleth))
@@ -750,7 +756,7 @@ namespace ixlaZo.Services
                         recvBuff.PKT_BUF_SIZE = (ushort)(x.Data[i] << 8 | recvBuff.PKT_BUF_SIZE);
                         recvBuff.DATA = new byte[recvBuff.PKT_BUF_SIZE];
                         numBytesRead = 0;
-                        recvState = RecvState.Process_ACK_DAT;
+                        recvState = recvBuff.PKT_BUF_SIZE == 0 ? RecvState.Process_ACK_CRC8 : RecvState.Process_ACK_DAT;
                         break;
                     case RecvState.Process_ACK_DAT:
                         recvBuff.DATA[numBytesRead++] = x.Data[i];
