@@ -105,6 +105,7 @@ namespace ixlaZo.Services
                         var notijectable = await taskNoti;
                         if (notijectable != null)
                         {
+                            _notiUnsubscribe?.Dispose();
                             IDisposable jectub =
                                 notijectable.Subscribe(do_this_on_newdata,
                                     do_this_on_exception,
