@@ -74,7 +74,7 @@ namespace ixlaZo.Infrastructure
 
     public Task<bool> Snackbar(string message, int durationMillis = 3000, string actionText = null)
     {
-      if (System.Threading.Interlocked.CompareExchange(ref _bCollection, new BlockingCollection<string>(), null) == null)
+      if (_bCollection == null && System.Threading.Interlocked.CompareExchange(ref _bCollection, new BlockingCollection<string>(), null) == null)
       {
         _bCollection.Add(message);
         var thread = new Task(async () =>
@@ -88,9 +88,9 @@ namespace ixlaZo.Infrastructure
               else
                 await Device.InvokeOnMainThreadAsync(() => { snackbar.MessageText = nextMessage; });
             }
-            else
+            else if (snackbar != null)
             {
-              await Device.InvokeOnMainThreadAsync(() => { snackbar?.DismissAsync(); snackbar = null; });
+              await Device.InvokeOnMainThreadAsync(() => { snackbar.DismissAsync(); snackbar = null; });
             }
           }
         });
