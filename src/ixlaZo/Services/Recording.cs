@@ -109,9 +109,9 @@ namespace ixlaZo.Services
             }
             // Leaves Idle before the first await, so a second Start returns at the check above.
             RecordingState = eRecordingState.ConnectingToDevice;
-            var bulby = await _bleMgr.GetKnownPeripheral(_secureAppSettings.deviceUUID);
+            var peripheral = await _bleMgr.GetKnownPeripheral(_secureAppSettings.deviceUUID);
             // With no known device, Start returns to Idle.
-            if (bulby == null)
+            if (peripheral == null)
             {
                 Log.Information("Unable to retrieve selected device from BLE manager.");
                 RecordingState = eRecordingState.Idle;

@@ -23,8 +23,8 @@ namespace ixlaZo.Services
         static readonly IBleManager _bleMgr = ShinyHost.Resolve<IBleManager>();
         static bool _firstAdapterStatePoll = true;
         static readonly TimeSpan _scanPeriod = TimeSpan.FromSeconds(15);
-        static readonly TimeSpan _scanDutyOnTime = _scanPeriod * 2/(double)3;   // Allow time for connection, on duty cycle equal to 2/3
-        static readonly TimeSpan _scanDutyOffTime = _scanPeriod / (double)3;
+        static readonly TimeSpan _scanDutyOnTime = _scanPeriod * 2/3;   // Allow time for connection, on duty cycle equal to 2/3
+        static readonly TimeSpan _scanDutyOffTime = _scanPeriod / 3;
         static bool _firstScan = true;
         static Stopwatch _stopWatchLastScanStart = null;
         Stopwatch _stopWatch;
@@ -67,7 +67,7 @@ namespace ixlaZo.Services
             Dialogs dialogs = (Dialogs)ShinyHost.Resolve<IDialogs>();
             IBleManager ble = ShinyHost.Resolve<IBleManager>();
 
-            // We assume Bluetoothtooth permission was already requested by Shiny before this
+            // We assume Bluetooth permission was already requested by Shiny before this
             if (ble.IsNullOrDefault())
             {
                 await dialogs.Alert("Bluetooth adapter is not available. Please use a supported mobile device.");

@@ -247,7 +247,7 @@ namespace ixlaZo.Services
 
             if (values.Length == 53)
             {
-                var seq = (ushort)((((ushort)values[51]) << 8) | ((ushort)(values[52])));
+                var seq = (ushort)(values[51] << 8 | values[52]);
 
                 samples.sequenceNumber = seq;
                 samples.packetType = (int)(S18Packet.ePacketType.PapMinSamples);
@@ -278,7 +278,7 @@ namespace ixlaZo.Services
 
                 OnSpO2ReadyEvent(spo2val);
                 
-                var hr = (ushort)((((ushort)values[8]) << 8) | ((ushort)(values[9])));
+                var hr = (ushort)(values[8] << 8 | values[9]);
                 if(511 == hr)
                 {
                     // Values displayed by other Nonin 3150s use 0 for pleth too low and 511 for pleth too high.
@@ -288,7 +288,7 @@ namespace ixlaZo.Services
 
                 OnHRReadyEvent(hr);
 
-                var seq = (ushort)(((ushort)(values[5]) << 8) | ((ushort)(values[6])));
+                var seq = (ushort)(values[5] << 8 | values[6]);
 
                 samples.sequenceNumber = seq;
                 samples.packetType = (int)(S18Packet.ePacketType.SpO2Samples);
@@ -310,7 +310,7 @@ namespace ixlaZo.Services
                 var batpct = Math.Min(values[4],(byte)100);
                 OnBatteryPctReadyEvent(batpct);
 
-                var seq = (ushort)(((ushort)(values[5]) << 8) | ((ushort)(values[6])));
+                var seq = (ushort)(values[5] << 8 | values[6]);
                 samples.sequenceNumber = seq;
                 samples.packetType = (int)(S18Packet.ePacketType.BatPctSamples);
                 samples.payloadSize = (int)(S18Packet.ePayloadLength.BatPctLength);
@@ -321,7 +321,7 @@ namespace ixlaZo.Services
                 samples.statusByte = 0x00;
 
                 samples.samples = new byte[1];
-                samples.samples[0] = (byte)(batpct);
+                samples.samples[0] = batpct;
 
                 _channels[_chIdxBatPct].Enqueue(samples);
             }

@@ -79,7 +79,6 @@ namespace ixlaZo.Services
         {
             await base.Connect(cancellationToken);
 
-            var cancelableTaskTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken) ;
             try
             {
                 _services = await Recorder.GetServices().ToTask();
@@ -102,12 +101,12 @@ namespace ixlaZo.Services
                     var taskNoti = _noti?.SubscribeToNotifications();
                     if (taskNoti != null)
                     {
-                        var notijectable = await taskNoti;
-                        if (notijectable != null)
+                        var notiObservable = await taskNoti;
+                        if (notiObservable != null)
                         {
                             _notiUnsubscribe?.Dispose();
-                            IDisposable jectub =
-                                notijectable.Subscribe(do_this_on_newdata,
+                            _notiUnsubscribe =
+                                notiObservable.Subscribe(do_this_on_newdata,
                                     do_this_on_exception,
                                     do_this_on_unsubscribe);
 
@@ -138,8 +137,6 @@ namespace ixlaZo.Services
                             {
                                 Serilog.Log.Information("Noti unsubscribed");
                             }
-
-                            _notiUnsubscribe = jectub;
                         }
                     }
                 }
@@ -329,7 +326,7 @@ namespace ixlaZo.Services
             var comboTokenSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken, timeoutTokenSource.Token);
             try
             {
-               var setParametersResponseMsg = await SendCommandGetResponse(setParametersRequestMsg, comboTokenSource.Token);
+               await SendCommandGetResponse(setParametersRequestMsg, comboTokenSource.Token);
             }
             catch (OperationCanceledException oce)
             {
@@ -420,11 +417,6 @@ namespace ixlaZo.Services
                             {
                                 _allChannelsStarted = false;
                                 break;
-                            }
-                            else
-                            {
-                                var desc = kvp.Value._channel.Peek();
-
                             }
                         }
 
@@ -816,7 +808,7 @@ namespace ixlaZo.Services
 
                     try
                     {
-                        OnBatteryPctReadyEvent((byte) Math.Min(recvBuff.DATA[3],(byte) 100));
+                        OnBatteryPctReadyEvent(Math.Min(recvBuff.DATA[3],(byte) 100));
                     }
                     catch (Exception e)
                     {
@@ -832,7 +824,7 @@ namespace ixlaZo.Services
                     {
                         var connEvP = new S18EventSISystemV4(EventBase.EventClass.RecorderClass,
                             EventBase.EventType.E_TYPE_RECORDING_CHANNEL_CONNECTED,
-                            RecordingStartTime.Sec, ts.Sec, 0.0f, 1, 0.0f);
+                            RecordingStartTime.Sec, ts.Sec, 0.0f, _chIdxPleth, 0.0f);
 
                         _channelMap[_chIdxPleth]._channel.Enqueue(connEvP);
 
@@ -877,7 +869,6 @@ namespace ixlaZo.Services
                         _sampleCntPleth -= 125;
                         ulong msec = (ulong)(ts.MSec - _sampleCntPleth * 8);
 
-                        S18ChannelData pacB;
                         if (!_channelMap[_chIdxSpO2]._channelConnected)
                         {
                             var connEvP = new S18EventSISystemV4(EventBase.EventClass.RecorderClass,
@@ -924,7 +915,7 @@ namespace ixlaZo.Services
                         pacBp.recvTimeStampMSec = pacS.recorderTimeStampMSec;
                         pacBp.statusByte = 0;
                         pacBp.samples = new byte[1];
-                        pacBp.samples[0] = (byte) Math.Min(recvBuff.DATA[3],(byte) 100);
+                        pacBp.samples[0] = Math.Min(recvBuff.DATA[3],(byte) 100);
                         _channelMap[_chIdxBatPct]._channel.Enqueue(pacBp);
 
                         Serilog.Log.Information("{0:f3}: Stored battery sample in thread {1}", ts.Sec, Thread.CurrentThread.ManagedThreadId);
@@ -994,7 +985,7 @@ namespace ixlaZo.Services
                         {
                             var connEvA = new S18EventSISystemV4(EventBase.EventClass.RecorderClass,
                                 EventBase.EventType.E_TYPE_RECORDING_CHANNEL_CONNECTED,
-                                RecordingStartTime.Sec, ts.Sec, 0.0f, 3, 0.0f);
+                                RecordingStartTime.Sec, ts.Sec, 0.0f, _chIdxAcc, 0.0f);
 
                             _channelMap[_chIdxAcc]._channel.Enqueue(connEvA);
 

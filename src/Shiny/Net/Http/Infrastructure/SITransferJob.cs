@@ -137,7 +137,7 @@ namespace Shiny.Net.Http.Infrastructure
             try
             {
                 // parse header data out of file name and/or from inside the file.
-                // create instance of S18RecodingFile
+                // create instance of S18RecordingFile
                 S18RecordingFile recordingFile = new S18RecordingFile();
                 // The file is opened only to read its header, and is closed again before
                 // UpdateHeader rewrites it and the upload reads it.
