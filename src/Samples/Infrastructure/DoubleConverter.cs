@@ -7,7 +7,7 @@ namespace Samples.Infrastructure
     public class DoubleConverter : IValueConverter
     {
         public object? Convert(object? value, Type targetType, object? parameter, CultureInfo? culture)
-            => value == null ? null : value;
+            => value;
 
         /// <summary>
         /// Null, blank or non-numeric text maps to null. Parsing uses the current culture, so the

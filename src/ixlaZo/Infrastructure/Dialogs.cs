@@ -38,10 +38,9 @@ namespace ixlaZo.Infrastructure
       _alertDialogConfiguration.TintColor = Color.Accent;
       try
       {
-        bool? result = null;
         await Device.InvokeOnMainThreadAsync(async () =>
         {
-          result = await MaterialDialog.Instance.ConfirmAsync(message,
+          await MaterialDialog.Instance.ConfirmAsync(message,
                                                               title,
                                                               AppResources.OK,
                                                               dismissText,

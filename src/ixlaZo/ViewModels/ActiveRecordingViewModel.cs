@@ -59,11 +59,11 @@ namespace ixlaZo.ViewModels
                     {
                         if (Recording.RecordingState == Services.Recording.eRecordingState.Idle)
                         {
-                            if (Device.RuntimePlatform == "iOS")
+                            if (Device.RuntimePlatform == Device.iOS)
                             {
                                 if (!await _dialogs.Confirm(Resources.AppResources.BeforeYouStartRecordingRecommendations_iOS, null, Resources.AppResources.Start, Resources.AppResources.Cancel)) return;
                             }
-                            else if (Device.RuntimePlatform == "Android")
+                            else if (Device.RuntimePlatform == Device.Android)
                             {
                                 if (!await _dialogs.Confirm(Resources.AppResources.BeforeYouStartRecordingRecommendations_Android, null, Resources.AppResources.Start, Resources.AppResources.Cancel)) return;
                             }
@@ -76,7 +76,7 @@ namespace ixlaZo.ViewModels
 
                             if (Battery.EnergySaverStatus == EnergySaverStatus.On)
                             {
-                                if (Device.RuntimePlatform == "iOS")
+                                if (Device.RuntimePlatform == Device.iOS)
                                 {
                                     await _dialogs.Alert(Resources.AppResources.BatterySaverModeOn_iOS);
                                 }

@@ -27,9 +27,8 @@ namespace ixlaZo.ViewModels
                 "AddItem",
                 async (obj, item) =>
                 {
-                    var _item = item as Item;
-                    Items.Insert(0, _item);
-                    await DataStore.AddItemAsync(_item);
+                    Items.Insert(0, item);
+                    await DataStore.AddItemAsync(item);
                 });
 
             MessagingCenter.Subscribe<SITransferJob, Item>(

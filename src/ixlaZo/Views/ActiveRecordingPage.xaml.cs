@@ -22,10 +22,10 @@ namespace ixlaZo.Views
         {
             base.OnAppearing();
 
-            if (BindingContext is null is false)
+            if (BindingContext is not null)
             {
                 ActiveRecordingViewModel activeRecordingViewModel = BindingContext as ActiveRecordingViewModel;
-                if (activeRecordingViewModel is null is false)
+                if (activeRecordingViewModel is not null)
                 {
                     activeRecordingViewModel.Recording.UpdateSPO2AndBPMWithLastValue();
                     activeRecordingViewModel.OnScreenAppear();

@@ -88,7 +88,7 @@ namespace Shiny.Net.Http
             );
 
             // On iOS the job is also started at once instead of waiting for the scheduler.
-            if (Device.RuntimePlatform == "iOS")
+            if (Device.RuntimePlatform == Device.iOS)
                 jobManager.Run(uri, default);
 
             return transfer;

@@ -14,8 +14,7 @@ namespace ixlaZo.Views.Forms
         public LoginForm()
         {
             InitializeComponent();
-            var viewModel = new LoginPageViewModel();
-            BindingContext = viewModel;
+            BindingContext = new LoginPageViewModel();
 
         }
 
