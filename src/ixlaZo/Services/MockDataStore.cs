@@ -64,19 +64,9 @@ namespace ixlaZo.Services
                 foreach (string jsonFile in FilterFiles(folderPath, ".json"))
                 {
                     // Unreadable metadata is skipped like empty metadata, so the scan goes on.
-                    Item? item = null;
-                    try
-                    {
-                        item = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
-                    }
-                    catch (Newtonsoft.Json.JsonException)
-                    {
-                    }
+                    Item? item = ReadItem(jsonFile);
                     if (item == null)
-                    {
-                        Log.Warning("Failed to parse " + Path.GetFileName(jsonFile));
                         continue;
-                    }
 
                     item.ParseIDList();
                     // A recording is paired with its metadata by base name, for example "abc.json"
@@ -190,16 +180,7 @@ namespace ixlaZo.Services
                         if (File.Exists(jsonFile)) //Will happen if for some reason the S18 file didn't get deleted but got uploaded
                         {
                             //Store this in case we need to remove it from uploads
-                            Item? dupeItem = null;
-                            try
-                            {
-                                dupeItem = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
-                            }
-                            catch (Newtonsoft.Json.JsonException)
-                            {
-                                Log.Warning("Failed to parse " + Path.GetFileName(jsonFile));
-                            }
-                            idToRemove = dupeItem?.StudyID ?? string.Empty;
+                            idToRemove = ReadItem(jsonFile)?.StudyID ?? string.Empty;
                         }
                         // Overwrites any existing metadata with the values read from the
                         // recording.
@@ -269,6 +250,24 @@ namespace ixlaZo.Services
             {
                 Log.Warning(e, "Data store constructor raised exception");
             }
+        }
+
+        /// <summary>
+        /// The metadata beside a recording, or null (logged) when it is empty or unreadable.
+        /// </summary>
+        static Item? ReadItem(string jsonFile)
+        {
+            Item? item = null;
+            try
+            {
+                item = Newtonsoft.Json.JsonConvert.DeserializeObject<Item>(File.ReadAllText(jsonFile));
+            }
+            catch (Newtonsoft.Json.JsonException)
+            {
+            }
+            if (item == null)
+                Log.Warning("Failed to parse " + Path.GetFileName(jsonFile));
+            return item;
         }
 
         /// <summary>
